@@ -107,8 +107,8 @@ namespace CheckUpdate
 
             //获取本地版本信息
             Utilities.AppConfig.GetInstance().Intiailize(runDir);
-            // These three values are the whole query; Intiailize must run first so they come from
-            // the chosen file.
+            // These three values are the whole query; Intiailize must run first so they, and the
+            // check-update url that CheckUpdate reads, come from the chosen file.
             string msp = Utilities.AppConfig.GetInstance().GetMsp();
             string channel = Utilities.AppConfig.GetInstance().GetChannel();
             string version = Utilities.AppConfig.GetInstance().GetVersion();
@@ -151,7 +151,7 @@ namespace CheckUpdate
         {
             bool bSuccess = false;
             //提交检测
-            string url = "https://update.example/directUpdate"; 
+            string url = Utilities.AppConfig.GetInstance().GetCheckUpdateUrl();
 
             // Values are joined without URL encoding, so an '&' or '=' in the config values would
             // split into extra form fields.
