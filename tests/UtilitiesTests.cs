@@ -60,8 +60,9 @@ namespace Tests
             {
                 string error = "", code = "", token = "", id = "", commToken = "", ip = "", server = "", relay = "";
                 int count = 0;
-                Assert.True(WebServer.AutoRegister("HP_1", "pw", "eservicesds", "hp", "SN1", "PN1", "Model", "1705282200", ref error));
-                Assert.True(WebServer.Login("HP_1", "pw", "eservicesds", "hp", "", ref token, ref id, ref commToken, ref ip, ref server, ref relay, ref count, "", ref code, ref error));
+                Assert.True(WebServer.AutoRegister("HP_1", "pw&x+y", "eservicesds", "hp", "SN1", "PN1", "Model", "1705282200", ref error));
+                Assert.False(WebServer.Login("HP_1", "pw", "eservicesds", "hp", "", ref token, ref id, ref commToken, ref ip, ref server, ref relay, ref count, "", ref code, ref error));
+                Assert.True(WebServer.Login("HP_1", "pw&x+y", "eservicesds", "hp", "", ref token, ref id, ref commToken, ref ip, ref server, ref relay, ref count, "", ref code, ref error));
                 Assert.Equal("200", code);
                 Assert.Equal(1, count);
 

@@ -153,7 +153,7 @@ namespace Utilities
 
             m_cIniFile.Write("cellular", "accepted", sValue);
 
-            Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\DorvaTec\\WinAppMgmt", "Cellular", 1, RegistryValueKind.DWord);
+            Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\DorvaTec\\WinAppMgmt", "Cellular", bAccepted ? 1 : 0, RegistryValueKind.DWord);
         }
 
         public bool IsCellularAccepted()

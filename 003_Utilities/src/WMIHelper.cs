@@ -122,11 +122,10 @@ namespace Utilities
                 {
                     // Keeps only physical adapters with AdapterTypeID 0 (Ethernet 802.3) on the
                     // PCI bus, which drops USB, wireless-type and virtual adapters. A null
-                    // property makes ToString throw, and the catch below then ends the whole scan,
-                    // keeping only the addresses found before that adapter.
-                    if ((mac_attribute["PhysicalAdapter"].ToString().ToUpper() == "TRUE") && (mac_attribute["AdapterTypeID"].ToString() == "0") && mac_attribute["PNPDeviceID"].ToString().ToUpper().StartsWith(@"PCI\"))
+                    // property reads as an empty string, so such an adapter is passed over.
+                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
-                        string tempMac = mac_attribute["MACAddress"].ToString();
+                        string tempMac = Convert.ToString(mac_attribute["MACAddress"]);
                         // Matching adapters with an empty address are skipped so the list never
                         // holds blank entries.
                         if (tempMac != "")
@@ -163,9 +162,9 @@ namespace Utilities
                 ManagementClass mac_class = new ManagementClass("Win32_NetworkAdapter");
                 foreach (ManagementObject mac_attribute in mac_class.GetInstances())
                 {
-                    if ((mac_attribute["PhysicalAdapter"].ToString().ToUpper() == "TRUE") && (mac_attribute["AdapterTypeID"].ToString() == "0") && mac_attribute["PNPDeviceID"].ToString().ToUpper().StartsWith(@"PCI\"))
+                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
-                        string tempMac = mac_attribute["MACAddress"].ToString();
+                        string tempMac = Convert.ToString(mac_attribute["MACAddress"]);
                         if (tempMac != "")
                         {
                             tempMacAddrList.Add(tempMac);
@@ -195,7 +194,7 @@ namespace Utilities
                 {
                     // Uses the same adapter filter as GetMacAddress, but collects PNP device IDs
                     // so they can be matched against the driver keys below.
-                    if ((mac_attribute["PhysicalAdapter"].ToString().ToUpper() == "TRUE") && (mac_attribute["AdapterTypeID"].ToString() == "0") && mac_attribute["PNPDeviceID"].ToString().ToUpper().StartsWith(@"PCI\"))
+                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
                         string deviceID = mac_attribute["PNPDeviceID"].ToString();
                         tempMacAddrList.Add(deviceID);
@@ -208,7 +207,7 @@ namespace Utilities
 
             // This is the network adapter device class key. Each numbered subkey under it holds
             // one adapter's driver settings.
-            Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}", false);
+            using Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}", false);
             if (baseKey != null)
             {
                 var allNetwordDeviceNames = baseKey.GetSubKeyNames();
@@ -218,7 +217,7 @@ namespace Utilities
                     // single failure does not stop the search.
                     try
                     {
-                        Microsoft.Win32.RegistryKey drivKey = baseKey.OpenSubKey(device, false);
+                        using Microsoft.Win32.RegistryKey drivKey = baseKey.OpenSubKey(device, false);
                         if (drivKey != null)
                         {
                             string componentID = drivKey.GetValue("ComponentId") as string;

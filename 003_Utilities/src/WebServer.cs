@@ -29,8 +29,8 @@ namespace Utilities
             if (deviceType.Length == 0) deviceType = "null";
 
             string url = AppConfig.GetInstance().GetAutoRegisterUrl();
-            strPost = "account=" + user + "&password=" + password + "&channel_code=" + channel + "&msp_code=" + msp +
-                "&sn=" + sn + "&pn=" + pn + "&type=" + deviceType + "&client_version=" + AppConfig.GetInstance().GetVersion() + "&win_install_time=" + windowsInstallTime;
+            strPost = "account=" + WebUtility.UrlEncode(user) + "&password=" + WebUtility.UrlEncode(password) + "&channel_code=" + WebUtility.UrlEncode(channel) + "&msp_code=" + WebUtility.UrlEncode(msp) +
+                "&sn=" + WebUtility.UrlEncode(sn) + "&pn=" + WebUtility.UrlEncode(pn) + "&type=" + WebUtility.UrlEncode(deviceType) + "&client_version=" + WebUtility.UrlEncode(AppConfig.GetInstance().GetVersion()) + "&win_install_time=" + WebUtility.UrlEncode(windowsInstallTime);
 
             if (extraData != "")
             {
@@ -88,8 +88,8 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetLoginUrl();
-            strPost = "account=" + user + "&password=" + password + "&channel_code=" + channel + "&msp_code=" + msp +
-                "&client_version=" + AppConfig.GetInstance().GetVersion() + "&platform=0";
+            strPost = "account=" + WebUtility.UrlEncode(user) + "&password=" + WebUtility.UrlEncode(password) + "&channel_code=" + WebUtility.UrlEncode(channel) + "&msp_code=" + WebUtility.UrlEncode(msp) +
+                "&client_version=" + WebUtility.UrlEncode(AppConfig.GetInstance().GetVersion()) + "&platform=0";
 
             if (extraData != "")
             {
@@ -203,8 +203,8 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetCopyAccountUrl();
-            strPost = "old_account=" + oldUser + "&old_password=" + oldPassword + "&new_account=" + newUser + "&new_password=" + newPassword +
-                "&new_sn=" + newSN;
+            strPost = "old_account=" + WebUtility.UrlEncode(oldUser) + "&old_password=" + WebUtility.UrlEncode(oldPassword) + "&new_account=" + WebUtility.UrlEncode(newUser) + "&new_password=" + WebUtility.UrlEncode(newPassword) +
+                "&new_sn=" + WebUtility.UrlEncode(newSN);
             bPost = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strPost);
 
             try
@@ -256,7 +256,7 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetRefreshTokenUrl();
-            url = url + "/" + token + "/" + name + "/" + channel + "/" + msp;
+            url = url + "/" + token + "/" + Uri.EscapeDataString(name) + "/" + channel + "/" + msp;
 
             try
             {
@@ -293,7 +293,7 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetBindUrl();
-            url = url + "/" + user + "/" + uwpUser + "/" + channel + "/" + uwpChannel;
+            url = url + "/" + Uri.EscapeDataString(user) + "/" + Uri.EscapeDataString(uwpUser) + "/" + channel + "/" + uwpChannel;
 
             try
             {
@@ -332,7 +332,7 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetUploadInstallTimeUrl();
-            strPost = "account=" + user + "&win_install_time=" + sWindowsInstallTime;
+            strPost = "account=" + WebUtility.UrlEncode(user) + "&win_install_time=" + WebUtility.UrlEncode(sWindowsInstallTime);
             bPost = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strPost);
 
             try
@@ -475,7 +475,6 @@ namespace Utilities
                 }
 
             }
-            postStream.Write(itemBoundaryBytes, 0, itemBoundaryBytes.Length);
 
             // 写入文件
             if (files != null && files.Count > 0)
@@ -511,7 +510,8 @@ namespace Utilities
             postStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
             postStream.Close();
             //获取服务器端的响应
-            return new StreamReader((req.GetResponse() as HttpWebResponse).GetResponseStream(), System.Text.Encoding.UTF8).ReadToEnd();
+            using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
+                return new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8).ReadToEnd();
         }
 
         public static bool AdClick(string user, string adurl, string channel, string msp, string position)
@@ -533,7 +533,7 @@ namespace Utilities
             {
                 encodeUrl = adurl;
             }
-            strPost = "account=" + user + "&ad_url=" + encodeUrl + "&channel_code=" + channel + "&msp_code=" + msp + "&position=" + position;
+            strPost = "account=" + WebUtility.UrlEncode(user) + "&ad_url=" + WebUtility.UrlEncode(encodeUrl) + "&channel_code=" + WebUtility.UrlEncode(channel) + "&msp_code=" + WebUtility.UrlEncode(msp) + "&position=" + WebUtility.UrlEncode(position);
             bPost = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strPost);
 
             try
@@ -577,8 +577,8 @@ namespace Utilities
             Stream stream;
 
             string url = AppConfig.GetInstance().GetUpdateUrl();
-            strPost = "account=" + oldUser + "&channel_code=" + oldChannel + "&msp_code=" + oldMsp + "&new_account=" + newUser +  "&new_channel_code=" + newChannel + "&new_msp_code=" + newMsp +
-                "&sn=" + sn + "&pn=" + pn + "&type=" + deviceType + "&client_version=5.0";
+            strPost = "account=" + WebUtility.UrlEncode(oldUser) + "&channel_code=" + WebUtility.UrlEncode(oldChannel) + "&msp_code=" + WebUtility.UrlEncode(oldMsp) + "&new_account=" + WebUtility.UrlEncode(newUser) +  "&new_channel_code=" + WebUtility.UrlEncode(newChannel) + "&new_msp_code=" + WebUtility.UrlEncode(newMsp) +
+                "&sn=" + WebUtility.UrlEncode(sn) + "&pn=" + WebUtility.UrlEncode(pn) + "&type=" + WebUtility.UrlEncode(deviceType) + "&client_version=5.0";
             bPost = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strPost);
 
             try

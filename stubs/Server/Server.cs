@@ -136,11 +136,12 @@ namespace Stubs
                         if (!Has(form, "msp_code", "channel_code", "client_version") || !Version.TryParse(form["client_version"], out Version client))
                             return Json(400, "msp_code, channel_code and client_version are required", null);
                         bool newer = client < latest;
-                        return Json(200, newer ? "update available" : "latest version", new JObject
+                        // The latest version is answered with no download_url at all.
+                        return Json(200, newer ? "update available" : "latest version", newer ? new JObject
                         {
-                            ["download_url"] = newer ? prefix + "download/" + form["channel_code"] + "_" + form["msp_code"] + "/setup_" + latest + ".exe" : "",
-                            ["update_note"] = newer ? "Version " + latest + " is available." : ""
-                        });
+                            ["download_url"] = prefix + "download/" + form["channel_code"] + "_" + form["msp_code"] + "/setup_" + latest + ".exe",
+                            ["update_note"] = "Version " + latest + " is available."
+                        } : null);
                     }
                 case "POST locate":
                     return Record(route, form, "account", "channel_code", "msp_code");
@@ -267,7 +268,7 @@ namespace Stubs
             return Json(404, "no route " + request.Method + " " + route, null);
         }
 
-        // The callers join their forms without encoding, so each value is taken as it was sent.
+        // application/x-www-form-urlencoded: '+' stands for a space, %XX for a byte of UTF-8.
         static Dictionary<string, string> ParseForm(string body)
         {
             Dictionary<string, string> form = new Dictionary<string, string>();
@@ -275,7 +276,7 @@ namespace Stubs
             {
                 int eq = pair.IndexOf('=');
                 if (eq > 0)
-                    form[pair.Substring(0, eq)] = pair.Substring(eq + 1);
+                    form[pair.Substring(0, eq)] = Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
             }
             return form;
         }
