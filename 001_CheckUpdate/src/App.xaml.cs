@@ -66,14 +66,14 @@ namespace CheckUpdate
                 appConfigFile = "";
 
                 // Win x64
-                RegistryKey products_x64 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\DorvaTec\EvsaVik5");
+                using RegistryKey products_x64 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\DorvaTec\EvsaVik5");
                 if (products_x64 != null)
                 {
                     string[] product_names = products_x64.GetSubKeyNames();
                     foreach (string product_name in product_names)
                     {
-                        RegistryKey product_keys = products_x64.OpenSubKey(product_name);
-                        if (product_keys != null)
+                        using RegistryKey product_keys = products_x64.OpenSubKey(product_name);
+                        if (product_keys != null && product_keys.GetValue("AppPath") != null)
                         {
                             string _appConfigFile = product_keys.GetValue("AppPath").ToString().TrimEnd(new char[] { Path.DirectorySeparatorChar });
                             _appConfigFile += @"\Config\Config.ini";
@@ -89,14 +89,14 @@ namespace CheckUpdate
                 // Win x32
                 if (appConfigFile == "")
                 {
-                    RegistryKey products_x32 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorvaTec\EvsaVik5");
+                    using RegistryKey products_x32 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorvaTec\EvsaVik5");
                     if (products_x32 != null)
                     {
                         string[] product_names = products_x32.GetSubKeyNames();
                         foreach (string product_name in product_names)
                         {
-                            RegistryKey product_keys = products_x32.OpenSubKey(product_name);
-                            if (product_keys != null)
+                            using RegistryKey product_keys = products_x32.OpenSubKey(product_name);
+                            if (product_keys != null && product_keys.GetValue("AppPath") != null)
                             {
                                 string _appConfigFile = product_keys.GetValue("AppPath").ToString().TrimEnd(new char[] { Path.DirectorySeparatorChar });
                                 _appConfigFile += @"\Config\Config.ini";
@@ -182,12 +182,12 @@ namespace CheckUpdate
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = parameter.Length;
 
-                System.IO.Stream stream = request.GetRequestStream();
+                using System.IO.Stream stream = request.GetRequestStream();
                 stream.Write(parameter, 0, parameter.Length);
                 stream.Close();
 
-                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
-                System.IO.Stream stream_response = response.GetResponseStream();
+                using System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
+                using System.IO.Stream stream_response = response.GetResponseStream();
 
                 System.IO.StreamReader responseReader = new System.IO.StreamReader(stream_response, System.Text.Encoding.GetEncoding("UTF-8"));
                 string r_result_string = responseReader.ReadToEnd();
@@ -204,8 +204,8 @@ namespace CheckUpdate
                     try
                     {
                         CheckUpdateResult checkUpdateResult = stringConverter.Deserialize<CheckUpdateResult>(r_result_string);
-                        package = checkUpdateResult.ResultContent.download_url;
-                        note = checkUpdateResult.ResultContent.update_note;
+                        package = checkUpdateResult.ResultContent.download_url ?? "";
+                        note = checkUpdateResult.ResultContent.update_note ?? "";
                     }
                     catch
                     {

@@ -51,10 +51,9 @@ namespace CheckUpdate
                     foreach (string keyName in subKeyNames)
                     {
                         RegistryKey CurrentKey = subKey.OpenSubKey(keyName);
-                        if (CurrentKey != null)
+                        // GetValue returns null when AppPath is absent; such a subkey is passed over.
+                        if (CurrentKey != null && CurrentKey.GetValue("AppPath") != null)
                         {
-                            // GetValue returns null when AppPath is absent, so a subkey without it
-                            // throws here and ends the program.
                             string path = CurrentKey.GetValue("AppPath").ToString().TrimEnd('\\') + "\\Config\\Config.ini";
                             if (File.Exists(path))
                             { 
@@ -83,7 +82,7 @@ namespace CheckUpdate
                     foreach (string keyName in subKeyNames1)
                     {
                         RegistryKey CurrentKey = subKey.OpenSubKey(keyName);
-                        if (CurrentKey != null)
+                        if (CurrentKey != null && CurrentKey.GetValue("AppPath") != null)
                         {
                             string path = CurrentKey.GetValue("AppPath").ToString().TrimEnd('\\') + "\\Config\\Config.ini";
                             if (File.Exists(path))
@@ -194,7 +193,7 @@ namespace CheckUpdate
                         // package stays empty and the user is told the version is current rather
                         // than offline.
                         CheckUpdateResult oResult = jss.Deserialize<CheckUpdateResult>(result);
-                        package = oResult.ResultContent.download_url;
+                        package = oResult.ResultContent.download_url ?? "";
                     }
                     catch
                     {
