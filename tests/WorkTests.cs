@@ -88,6 +88,7 @@ namespace Tests
         [InlineData("hd_type=hdd", "if (!hdTypeOk)", "6")]
         [InlineData("cpu=amd", "if (!cpuOk)", "6")]
         [InlineData("pop_num=0", "if (int.Parse(popNumNode.InnerText) <= 0)", "5")]
+        [InlineData("width=wide", "int width = int.Parse(widthNode.InnerText);", "5")]
         public void EachFilterEndsTheMessageWhereItsCodeSays(string settings, string marker, string storedId)
         {
             using (ServerRun run = new ServerRun(messages: Messages(settings)))
@@ -109,6 +110,11 @@ namespace Tests
                 IniFile user = RunHost(run, 1, "[autoregister]\nname.5=HP_demo\n[message]\nid=0\ntime=" + DateTime.Now + "\n");
                 Assert.Equal(LineAfter("if (ts.TotalMinutes < 240)"), user.Read("message", "result", 0));
                 Assert.Equal("0", user.Read("message", "id", ""));
+            }
+            using (ServerRun run = new ServerRun(messages: Messages("")))
+            {
+                IniFile user = RunHost(run, 1, "[autoregister]\nname.5=HP_demo\n[message]\nid=0\ntime=not a time\n");
+                Assert.Equal("6", user.Read("message", "id", ""));
             }
             using (ServerRun run = new ServerRun(messages: Messages("")))
             {

@@ -64,17 +64,14 @@ namespace PLibrary
             // window.external as soon as it loads.
             mainBrowser.ObjectForScripting = new ObjectForScriptingHelper(this);
             this.mainBrowser.Navigate(m_sUrl);
-            // Runs synchronously on the UI thread after Navigate, so a slow report server freezes
-            // the window until the request returns or times out.
-            ReportPageView();
+            // Runs on a pool thread, so a slow report server does not freeze the window.
+            System.Threading.Tasks.Task.Run(ReportPageView);
         }
 
         private void ReportPageView()
         {
             string sUrl = AppConfig.GetInstance().GetReportPushMessageUrl();
-            // Values are concatenated without URL encoding; a value containing '&', '=' or spaces
-            // changes how the server splits the form fields.
-            string sParams = "push_id=" + m_sPushId + "&account=" + m_sAccount + "&sn=" + m_sSN + "&pn=" + m_sPN + "&receive_time=" + m_sReceiveTime;
+            string sParams = "push_id=" + WebUtility.UrlEncode(m_sPushId) + "&account=" + WebUtility.UrlEncode(m_sAccount) + "&sn=" + WebUtility.UrlEncode(m_sSN) + "&pn=" + WebUtility.UrlEncode(m_sPN) + "&receive_time=" + WebUtility.UrlEncode(m_sReceiveTime);
             byte[] bArray = Encoding.GetEncoding("utf-8").GetBytes(sParams);
             try
             {
@@ -84,10 +81,11 @@ namespace PLibrary
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = bArray.Length;
                 //发送请求
-                Stream newStream = webRequest.GetRequestStream();
+                using Stream newStream = webRequest.GetRequestStream();
                 newStream.Write(bArray, 0, bArray.Length);
                 newStream.Close();
-                Stream getStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream();
+                using HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
+                using Stream getStream = response.GetResponseStream();
                 StreamReader streamReader = new StreamReader(getStream, Encoding.GetEncoding("utf-8"));
                 // Reads the response body only to complete the exchange; its content is not used.
                 streamReader.ReadToEnd();
@@ -104,7 +102,7 @@ namespace PLibrary
         {
             string sUrl = AppConfig.GetInstance().GetReportClickMessageUrl();
             // Same fields as the view report except receive_time.
-            string sParams = "push_id=" + m_sPushId + "&account=" + m_sAccount + "&sn=" + m_sSN + "&pn=" + m_sPN;
+            string sParams = "push_id=" + WebUtility.UrlEncode(m_sPushId) + "&account=" + WebUtility.UrlEncode(m_sAccount) + "&sn=" + WebUtility.UrlEncode(m_sSN) + "&pn=" + WebUtility.UrlEncode(m_sPN);
             byte[] bArray = Encoding.GetEncoding("utf-8").GetBytes(sParams);
             try
             {
@@ -114,10 +112,11 @@ namespace PLibrary
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = bArray.Length;
                 //发送请求
-                Stream newStream = webRequest.GetRequestStream();
+                using Stream newStream = webRequest.GetRequestStream();
                 newStream.Write(bArray, 0, bArray.Length);
                 newStream.Close();
-                Stream getStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream();
+                using HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
+                using Stream getStream = response.GetResponseStream();
                 StreamReader streamReader = new StreamReader(getStream, Encoding.GetEncoding("utf-8"));
                 streamReader.ReadToEnd();
                 streamReader.Close();

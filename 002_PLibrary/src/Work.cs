@@ -74,8 +74,7 @@ namespace PLibrary
 
             string channel = Utilities.AppConfig.GetInstance().GetChannel();
             string msp = Utilities.AppConfig.GetInstance().GetMsp();                        
-            // The values are joined into the form body as they are, with no URL encoding.
-            string param = "account=" + name + "&channel_code=" + channel + "&msp_code=" + msp;
+            string param = "account=" + WebUtility.UrlEncode(name) + "&channel_code=" + WebUtility.UrlEncode(channel) + "&msp_code=" + WebUtility.UrlEncode(msp);
             byte[] paramByte = Encoding.GetEncoding("utf-8").GetBytes(param);
 
             try
@@ -117,7 +116,8 @@ namespace PLibrary
             if (lastTime.Length > 0)
             {
                 DateTime a = new DateTime();
-                a = Convert.ToDateTime(lastTime);
+                // A time that does not parse (another culture, a damaged file) leaves no throttle.
+                DateTime.TryParse(lastTime, out a);
                 TimeSpan ts = DateTime.Now - a;
                 if (ts.TotalMinutes < 240)
                 {
@@ -141,7 +141,7 @@ namespace PLibrary
             string url = Utilities.AppConfig.GetInstance().GetQueryPushMessageUrl();
             // The query path is "<url>/<last id>/<msp>/<user name>". The server is expected to
             // return the message that follows the stored id.
-            url = url + "/" + id + "/" + msp + "/" + name;
+            url = url + "/" + id + "/" + msp + "/" + Uri.EscapeDataString(name);
 
             try
             {
@@ -150,7 +150,8 @@ namespace PLibrary
                 request.Method = "PUT";
                 request.ContentType = "application/x-www-form-urlencoded";
 
-                Stream responseStream = request.GetResponse().GetResponseStream();
+                using WebResponse response = request.GetResponse();
+                using Stream responseStream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
                 string retString = reader.ReadToEnd();
                 reader.Close();
@@ -568,43 +569,55 @@ namespace PLibrary
                         return false;
                     }
 
+                    // A width or height that is not a number ends the run here, before any id
+                    // or time is stored.
+                    int width = int.Parse(widthNode.InnerText);
+                    int height = int.Parse(heightNode.InnerText);
+
                     // The popup gets its own STA thread with its own dispatcher loop, because WPF
                     // windows need an STA thread that pumps messages. IsBackground lets the
-                    // process exit even while the window is open.
+                    // process exit even while the window is open. A window that fails ends
+                    // this thread alone.
                     Thread thread = new Thread(() =>
                     {
-                        string adUrl = adNode.InnerText;
-                        string mid = idNode.InnerText;
-                        string account = accountNode.InnerText;
-                        string sn = snNode.InnerText;
-                        string pn = pnNode.InnerText;
-                        DateTime dt = DateTime.Now.ToUniversalTime();
-                        dt = dt.ToLocalTime();
-                        AdWindow win = new AdWindow(adUrl, mid, account, sn, pn, dt.ToString());
-                        win.Width = int.Parse(widthNode.InnerText);
-                        win.Height = int.Parse(heightNode.InnerText);
-                        // position 0 places the window at the bottom right and 2 at the bottom
-                        // left, each with a 5 px margin. Any other value centres it. For example,
-                        // with a 1920x1040 work area and a 400x300 window, bottom right gives Left
-                        // 1515 and Top 735.
-                        if (positionNode.InnerText == "0")
+                        try
                         {
-                            win.Left = SystemParameters.WorkArea.Width - win.Width - 5;
-                            win.Top = SystemParameters.WorkArea.Height - win.Height - 5;
+                            string adUrl = adNode.InnerText;
+                            string mid = idNode.InnerText;
+                            string account = accountNode.InnerText;
+                            string sn = snNode.InnerText;
+                            string pn = pnNode.InnerText;
+                            DateTime dt = DateTime.Now.ToUniversalTime();
+                            dt = dt.ToLocalTime();
+                            AdWindow win = new AdWindow(adUrl, mid, account, sn, pn, dt.ToString());
+                            win.Width = width;
+                            win.Height = height;
+                            // position 0 places the window at the bottom right and 2 at the bottom
+                            // left, each with a 5 px margin. Any other value centres it. For example,
+                            // with a 1920x1040 work area and a 400x300 window, bottom right gives Left
+                            // 1515 and Top 735.
+                            if (positionNode.InnerText == "0")
+                            {
+                                win.Left = SystemParameters.WorkArea.Width - win.Width - 5;
+                                win.Top = SystemParameters.WorkArea.Height - win.Height - 5;
+                            }
+                            else if (positionNode.InnerText == "2")
+                            {
+                                win.Left = 5;
+                                win.Top = SystemParameters.WorkArea.Height - win.Height - 5;
+                            }
+                            else
+                            {
+                                win.Left = (SystemParameters.WorkArea.Width - win.Width) / 2;
+                                win.Top = (SystemParameters.WorkArea.Height - win.Height) / 2;                            
+                            }
+                            win.Show();
+                            win.Activate();
+                            System.Windows.Threading.Dispatcher.Run();
                         }
-                        else if (positionNode.InnerText == "2")
+                        catch
                         {
-                            win.Left = 5;
-                            win.Top = SystemParameters.WorkArea.Height - win.Height - 5;
                         }
-                        else
-                        {
-                            win.Left = (SystemParameters.WorkArea.Width - win.Width) / 2;
-                            win.Top = (SystemParameters.WorkArea.Height - win.Height) / 2;                            
-                        }
-                        win.Show();
-                        win.Activate();
-                        System.Windows.Threading.Dispatcher.Run();
                     });
                     thread.SetApartmentState(ApartmentState.STA);
                     thread.IsBackground = true;
@@ -696,13 +709,9 @@ namespace PLibrary
             foreach (ManagementObject mo in moc)
             {
                 JObject jsonItem = new JObject();
-                jsonItem.Add("Manufacturer", mo["Manufacturer"].ToString());
-                jsonItem.Add("Family", mo["Family"].ToString());
+                jsonItem.Add("Manufacturer", mo["AdapterCompatibility"].ToString());
                 jsonItem.Add("Caption", mo["Caption"].ToString());
                 jsonItem.Add("Name", mo["Name"].ToString());
-                jsonItem.Add("MaxClockSpeed", mo["MaxClockSpeed"].ToString());
-                jsonItem.Add("NumberOfEnabledCore", mo["NumberOfEnabledCore"].ToString());
-                jsonItem.Add("ThreadCount", mo["ThreadCount"].ToString());
 
                 jsonProcessor.Add(jsonItem);
             }
