@@ -45,7 +45,7 @@ namespace Tests
                 File.WriteAllText(file = Path.Combine(Dir, "messages.xml"), "<messages>" + messages + "</messages>");
             Server = new Stubs.Server(port, latest, file);
             Server.Start();
-            Utilities.AppConfig.GetInstance().Intiailize(ConfigFile);
+            Utilities.AppConfig.GetInstance().Initialize(ConfigFile);
         }
 
         public void Dispose()

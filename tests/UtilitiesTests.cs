@@ -20,7 +20,7 @@ namespace Tests
                 Assert.EndsWith("/directUpdate", config.GetCheckUpdateUrl());
                 Assert.True(config.ModelxPN());
 
-                config.Intiailize(Path.Combine(run.Dir, "missing.ini"));
+                config.Initialize(Path.Combine(run.Dir, "missing.ini"));
                 Assert.Equal("zh-CN", config.GetLanguageLocale());
                 Assert.Equal(43200, config.GetTokenLife());
                 Assert.Equal("https://ms5.evsavik.example/push", config.GetQueryPushMessageUrl());
@@ -36,7 +36,7 @@ namespace Tests
             using (ServerRun run = new ServerRun())
             {
                 UserConfig user = UserConfig.GetInstance();
-                user.Intiailize(run.Dir + "\\User.ini");
+                user.Initialize(run.Dir + "\\User.ini");
                 string name = "", password = "";
                 Assert.False(user.GetAutoRegisterInfo(ref name, ref password));
 
@@ -134,7 +134,7 @@ namespace Tests
             {
                 Assert.Equal("3C6D8PA#AB2", WMIHelper.GetPN());
                 Assert.Equal("HP EliteBook 840 G8", WMIHelper.GetDeviceType());
-                AppConfig.GetInstance().Intiailize(run.ConfigFile.Replace("Config.ini", "PN.ini"));
+                AppConfig.GetInstance().Initialize(run.ConfigFile.Replace("Config.ini", "PN.ini"));
                 File.WriteAllText(run.ConfigFile.Replace("Config.ini", "PN.ini"), "[PN]\r\nmodel=1\r\n");
                 Assert.Equal("HP EliteBook 840 G8", WMIHelper.GetPN());
                 Assert.Equal("3C6D8PA#AB2", WMIHelper.GetDeviceType());

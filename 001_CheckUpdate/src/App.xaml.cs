@@ -116,10 +116,10 @@ namespace CheckUpdate
                 }
             }
 
-            Utilities.AppConfig.GetInstance().Intiailize(appConfigFile);
+            Utilities.AppConfig.GetInstance().Initialize(appConfigFile);
 
             string userConfigFile = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\EvsaVik\" + Utilities.AppConfig.GetInstance().GetChannel() + "_" + Utilities.AppConfig.GetInstance().GetMsp() + @"\Config.ini";
-            Utilities.UserConfig.GetInstance().Intiailize(userConfigFile);
+            Utilities.UserConfig.GetInstance().Initialize(userConfigFile);
 
             if (Utilities.AppConfig.GetInstance().IsCellularSupported() == true && Utilities.UserConfig.GetInstance().IsCellularAccepted() == false && Utilities.Common.IsCellularPresent() == true)
             {

@@ -105,8 +105,8 @@ namespace CheckUpdate
             }
 
             //获取本地版本信息
-            Utilities.AppConfig.GetInstance().Intiailize(runDir);
-            // These three values are the whole query; Intiailize must run first so they, and the
+            Utilities.AppConfig.GetInstance().Initialize(runDir);
+            // These three values are the whole query; Initialize must run first so they, and the
             // check-update url that CheckUpdate reads, come from the chosen file.
             string msp = Utilities.AppConfig.GetInstance().GetMsp();
             string channel = Utilities.AppConfig.GetInstance().GetChannel();

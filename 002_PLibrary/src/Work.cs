@@ -23,12 +23,12 @@ namespace PLibrary
             // The application config has to be initialised before the user config, because the
             // user config path is built from its channel and msp values.
             string filename = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') + @"\Config\Config.ini";
-            Utilities.AppConfig.GetInstance().Intiailize(filename);
+            Utilities.AppConfig.GetInstance().Initialize(filename);
             // The per-user settings live under the common application data folder, in a subfolder
             // named "<channel>_<msp>". Each channel and partner pairing therefore keeps its own
             // message id, time and result.
             filename = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EvsaVik\" + Utilities.AppConfig.GetInstance().GetChannel() + "_" + Utilities.AppConfig.GetInstance().GetMsp() + @"\Config.ini";
-            Utilities.UserConfig.GetInstance().Intiailize(filename);
+            Utilities.UserConfig.GetInstance().Initialize(filename);
             // The work runs on a separate thread so that Start returns at once. The thread is left
             // in the foreground, so it keeps the process alive until the loop ends.
             Thread thread = new Thread(() => ThreadProc(step));
@@ -67,7 +67,7 @@ namespace PLibrary
         /// </summary>
         private static void UpdateLocation()
         {
-            string url = Utilities.AppConfig.GetInstance().GetUpdateLocaltionUrl();                        
+            string url = Utilities.AppConfig.GetInstance().GetUpdateLocationUrl();                        
             string name = "";
             if(!Utilities.UserConfig.GetInstance().GetUserName(ref name))
                 return;
@@ -198,8 +198,8 @@ namespace PLibrary
                     System.Xml.XmlNode nameNode = messageNode.SelectSingleNode("name");
                     System.Xml.XmlNode lastLoginTimeNode = messageNode.SelectSingleNode("last_login_time");
                     System.Xml.XmlNode registerTimeNode = messageNode.SelectSingleNode("register_time");
-                    System.Xml.XmlNode effetiveTimeNode = messageNode.SelectSingleNode("effective_time");
-                    System.Xml.XmlNode effetiveEndTimeNode = messageNode.SelectSingleNode("effective_end_time");
+                    System.Xml.XmlNode effectiveTimeNode = messageNode.SelectSingleNode("effective_time");
+                    System.Xml.XmlNode effectiveEndTimeNode = messageNode.SelectSingleNode("effective_end_time");
                     System.Xml.XmlNode positionNode = messageNode.SelectSingleNode("position");
                     System.Xml.XmlNode widthNode = messageNode.SelectSingleNode("width");
                     System.Xml.XmlNode heightNode = messageNode.SelectSingleNode("height");
@@ -307,9 +307,9 @@ namespace PLibrary
                     // and 4 needs 1440 (1 day). Value 5 only requires that the end time has not
                     // passed. If the check fails, the run stops without storing the id. Any other
                     // value skips this check.
-                    if (effetiveTimeNode.InnerText == "1")
+                    if (effectiveTimeNode.InnerText == "1")
                     {
-                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effetiveEndTimeNode.InnerText));
+                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effectiveEndTimeNode.InnerText));
                         TimeSpan ts = dt - DateTime.Now.ToUniversalTime();
                         if (ts.TotalMinutes < 43200)
                         {
@@ -317,9 +317,9 @@ namespace PLibrary
                             return false;
                         }
                     }
-                    else if (effetiveTimeNode.InnerText == "2")
+                    else if (effectiveTimeNode.InnerText == "2")
                     {
-                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effetiveEndTimeNode.InnerText));
+                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effectiveEndTimeNode.InnerText));
                         TimeSpan ts = dt - DateTime.Now.ToUniversalTime();
                         if (ts.TotalMinutes < 10080)
                         {
@@ -327,9 +327,9 @@ namespace PLibrary
                             return false;
                         }
                     }
-                    else if (effetiveTimeNode.InnerText == "3")
+                    else if (effectiveTimeNode.InnerText == "3")
                     {
-                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effetiveEndTimeNode.InnerText));
+                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effectiveEndTimeNode.InnerText));
                         TimeSpan ts = dt - DateTime.Now.ToUniversalTime();
                         if (ts.TotalMinutes < 4320)
                         {
@@ -337,9 +337,9 @@ namespace PLibrary
                             return false;
                         }
                     }
-                    else if (effetiveTimeNode.InnerText == "4")
+                    else if (effectiveTimeNode.InnerText == "4")
                     {
-                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effetiveEndTimeNode.InnerText));
+                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effectiveEndTimeNode.InnerText));
                         TimeSpan ts = dt - DateTime.Now.ToUniversalTime();
                         if (ts.TotalMinutes < 1440)
                         {
@@ -347,9 +347,9 @@ namespace PLibrary
                             return false;
                         }
                     }
-                    else if (effetiveTimeNode.InnerText == "5")
+                    else if (effectiveTimeNode.InnerText == "5")
                     {
-                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effetiveEndTimeNode.InnerText));
+                        DateTime dt = (new DateTime(1970, 1, 1)).AddSeconds(int.Parse(effectiveEndTimeNode.InnerText));
                         if (DateTime.Now.ToUniversalTime() > dt)
                         {
                             Utilities.UserConfig.GetInstance().SetMsgResult(GetCurrentLineNumber());

@@ -12,7 +12,7 @@ internal class AppConfig
     {
     }
 
-    public void Intiailize(string sConfigFile)
+    public void Initialize(string sConfigFile)
     {
         m_sConfigFile = sConfigFile;
         m_cIniFile = new IniFile(m_sConfigFile);
@@ -88,7 +88,7 @@ internal class AppConfig
         return m_cIniFile!.Read("urls", "tv", "https://downloads.evsavik.example/uploads/QS.exe");
     }
 
-    public string GetUpdateLocaltionUrl()
+    public string GetUpdateLocationUrl()
     {
         return m_cIniFile!.Read("urls", "updateLocation", "https://ms5.evsavik.example/locate");
     }

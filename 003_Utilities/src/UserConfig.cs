@@ -21,7 +21,7 @@ namespace Utilities
             return _single_instance_;
         }
 
-        public void Intiailize(string sConfigFile)
+        public void Initialize(string sConfigFile)
         {
             m_sConfigFile = sConfigFile;
             m_cIniFile = new IniFile(m_sConfigFile);
@@ -51,13 +51,13 @@ namespace Utilities
                 return false;
             }
 
-            string sEncrptedPwd = m_cIniFile.Read("autoregister", "password.5", "");
-            if (sEncrptedPwd.Length == 0)
+            string sEncryptedPwd = m_cIniFile.Read("autoregister", "password.5", "");
+            if (sEncryptedPwd.Length == 0)
             {
                 return false;
             }
 
-            byte[] pwdData = Convert.FromBase64String(sEncrptedPwd);
+            byte[] pwdData = Convert.FromBase64String(sEncryptedPwd);
             string strKey = "INI_KEY_";
             byte[] byteKey = Encoding.UTF8.GetBytes(strKey);
             byte[] iv = byteKey;
@@ -84,9 +84,9 @@ namespace Utilities
             CryptoStream cryptoStream = new CryptoStream(memoryStream, dESCryptoServiceProvider.CreateEncryptor(byteKey, iv), CryptoStreamMode.Write);
             cryptoStream.Write(pwdData, 0, pwdData.Length);
             cryptoStream.FlushFinalBlock();
-            string sEncrptedPwd = Convert.ToBase64String(memoryStream.ToArray());
+            string sEncryptedPwd = Convert.ToBase64String(memoryStream.ToArray());
 
-            m_cIniFile.Write("autoregister", "password.5", sEncrptedPwd);
+            m_cIniFile.Write("autoregister", "password.5", sEncryptedPwd);
         }
 
         public void SetOldAutoRegisterInfo(string sName, string sPassword)
@@ -102,9 +102,9 @@ namespace Utilities
             CryptoStream cryptoStream = new CryptoStream(memoryStream, dESCryptoServiceProvider.CreateEncryptor(byteKey, iv), CryptoStreamMode.Write);
             cryptoStream.Write(pwdData, 0, pwdData.Length);
             cryptoStream.FlushFinalBlock();
-            string sEncrptedPwd = Convert.ToBase64String(memoryStream.ToArray());
+            string sEncryptedPwd = Convert.ToBase64String(memoryStream.ToArray());
 
-            m_cIniFile.Write("autoregister", "password.5.old", sEncrptedPwd);
+            m_cIniFile.Write("autoregister", "password.5.old", sEncryptedPwd);
         }
 
         public void SetWinInstallTimeUploaded(bool bUploaded)

@@ -210,8 +210,8 @@ namespace Utilities
             using Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}", false);
             if (baseKey != null)
             {
-                var allNetwordDeviceNames = baseKey.GetSubKeyNames();
-                foreach (var device in allNetwordDeviceNames)
+                var allNetworkDeviceNames = baseKey.GetSubKeyNames();
+                foreach (var device in allNetworkDeviceNames)
                 {
                     // Some subkeys cannot be opened or read. Each one is tried on its own so a
                     // single failure does not stop the search.
