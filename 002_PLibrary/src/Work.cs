@@ -641,15 +641,15 @@ namespace PLibrary
 
         private static string GetSN()
         {
-            string Numeric = "";
+            string serialNumber = "";
             ManagementClass mc = new ManagementClass("Win32_Bios");
             ManagementObjectCollection moc = mc.GetInstances();
 
             foreach (ManagementObject mo in moc)
             {
-                Numeric = Numeric + (mo["SerialNumber"]);
+                serialNumber = serialNumber + (mo["SerialNumber"]);
             }
-            return Numeric;
+            return serialNumber;
         }
 
         /// <summary>
@@ -703,7 +703,7 @@ namespace PLibrary
 
         private static string GetVideoControllerInformation()
         {
-            JArray jsonProcessor = new JArray();
+            JArray jsonVideoController = new JArray();
             ManagementClass mc = new ManagementClass("Win32_VideoController");
             ManagementObjectCollection moc = mc.GetInstances();
             foreach (ManagementObject mo in moc)
@@ -713,10 +713,10 @@ namespace PLibrary
                 jsonItem.Add("Caption", mo["Caption"].ToString());
                 jsonItem.Add("Name", mo["Name"].ToString());
 
-                jsonProcessor.Add(jsonItem);
+                jsonVideoController.Add(jsonItem);
             }
 
-            return jsonProcessor.ToString();
+            return jsonVideoController.ToString();
         }
 
         private static string GetPhysicalMemoryInformation()

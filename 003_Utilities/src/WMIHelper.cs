@@ -118,14 +118,14 @@ namespace Utilities
             try
             {
                 ManagementClass mac_class = new ManagementClass("Win32_NetworkAdapter");
-                foreach (ManagementObject mac_attribute in mac_class.GetInstances())
+                foreach (ManagementObject adapter in mac_class.GetInstances())
                 {
                     // Keeps only physical adapters with AdapterTypeID 0 (Ethernet 802.3) on the
                     // PCI bus, which drops USB, wireless-type and virtual adapters. A null
                     // property reads as an empty string, so such an adapter is passed over.
-                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
+                    if ((Convert.ToString(adapter["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(adapter["AdapterTypeID"]) == "0") && Convert.ToString(adapter["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
-                        string tempMac = Convert.ToString(mac_attribute["MACAddress"]);
+                        string tempMac = Convert.ToString(adapter["MACAddress"]);
                         // Matching adapters with an empty address are skipped so the list never
                         // holds blank entries.
                         if (tempMac != "")
@@ -160,11 +160,11 @@ namespace Utilities
             try
             {
                 ManagementClass mac_class = new ManagementClass("Win32_NetworkAdapter");
-                foreach (ManagementObject mac_attribute in mac_class.GetInstances())
+                foreach (ManagementObject adapter in mac_class.GetInstances())
                 {
-                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
+                    if ((Convert.ToString(adapter["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(adapter["AdapterTypeID"]) == "0") && Convert.ToString(adapter["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
-                        string tempMac = Convert.ToString(mac_attribute["MACAddress"]);
+                        string tempMac = Convert.ToString(adapter["MACAddress"]);
                         if (tempMac != "")
                         {
                             tempMacAddrList.Add(tempMac);
@@ -186,18 +186,18 @@ namespace Utilities
         /// </summary>
         public static bool IsMacAddressDirty()
         {
-            List<string> tempMacAddrList = new List<string>();
+            List<string> pnpDeviceIdList = new List<string>();
             try
             {
                 ManagementClass mac_class = new ManagementClass("Win32_NetworkAdapter");
-                foreach (ManagementObject mac_attribute in mac_class.GetInstances())
+                foreach (ManagementObject adapter in mac_class.GetInstances())
                 {
                     // Uses the same adapter filter as GetMacAddress, but collects PNP device IDs
                     // so they can be matched against the driver keys below.
-                    if ((Convert.ToString(mac_attribute["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(mac_attribute["AdapterTypeID"]) == "0") && Convert.ToString(mac_attribute["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
+                    if ((Convert.ToString(adapter["PhysicalAdapter"]).ToUpper() == "TRUE") && (Convert.ToString(adapter["AdapterTypeID"]) == "0") && Convert.ToString(adapter["PNPDeviceID"]).ToUpper().StartsWith(@"PCI\"))
                     {
-                        string deviceID = mac_attribute["PNPDeviceID"].ToString();
-                        tempMacAddrList.Add(deviceID);
+                        string deviceID = adapter["PNPDeviceID"].ToString();
+                        pnpDeviceIdList.Add(deviceID);
                     }
                 }
             }
@@ -223,7 +223,7 @@ namespace Utilities
                             string componentID = drivKey.GetValue("ComponentId") as string;
                             if (componentID != null && componentID != "")
                             {
-                                foreach (var devicePNPID in tempMacAddrList)
+                                foreach (var devicePNPID in pnpDeviceIdList)
                                 {
                                     // Driver keys are tied to adapters by a case-insensitive
                                     // substring match of ComponentId inside the PNP device ID.
@@ -301,7 +301,7 @@ namespace Utilities
 
         public static string GetWinCaption()
         {
-            StringBuilder lightWinCaption = new StringBuilder();
+            StringBuilder winCaption = new StringBuilder();
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_OperatingSystem");
@@ -309,19 +309,19 @@ namespace Utilities
                 foreach (ManagementObject mo in moc)
                 {
                     var caption = mo["Caption"].ToString();
-                    lightWinCaption.Append(caption);
+                    winCaption.Append(caption);
                     break;
                 }
             }
             catch
             {
             }
-            return lightWinCaption.ToString().Trim();
+            return winCaption.ToString().Trim();
         }
 
         public static string GetWinVersion()
         {
-            StringBuilder lightWinVersion = new StringBuilder();
+            StringBuilder winVersion = new StringBuilder();
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_OperatingSystem");
@@ -329,14 +329,14 @@ namespace Utilities
                 foreach (ManagementObject mo in moc)
                 {
                     var version = mo["Version"].ToString();
-                    lightWinVersion.Append(version);
+                    winVersion.Append(version);
                     break;
                 }
             }
             catch
             {
             }
-            return lightWinVersion.ToString().Trim();
+            return winVersion.ToString().Trim();
         }
 
         /// <summary>
