@@ -172,7 +172,7 @@ namespace CheckUpdate
                 // The request body has to be closed before GetResponse sends it.
                 stream.Close();
 
-                Stream respStream = (request.GetResponse() as HttpWebResponse).GetResponseStream();
+                Stream respStream = request.GetResponse().GetResponseStream();
                 StreamReader respStreamReader = new StreamReader(respStream, System.Text.Encoding.GetEncoding("utf-8"));
                 string result = respStreamReader.ReadToEnd();
                 

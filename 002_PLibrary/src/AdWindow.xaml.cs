@@ -92,9 +92,8 @@ namespace PLibrary
                 streamReader.Close();
                 getStream.Close();
             }
-            catch (Exception ex)
+            catch
             {
-                ex = null;
             }
         }
 
@@ -122,9 +121,8 @@ namespace PLibrary
                 streamReader.Close();
                 getStream.Close();
             }
-            catch (Exception ex)
+            catch
             {
-                ex = null;
             }
         }
 

@@ -26,9 +26,9 @@ public static class Common
         p.Start();
         WinApi.EnableWow64FSRedirection(true);
         string output = p.StandardOutput.ReadToEnd().TrimEnd([]);
-        if (output.ToString().Contains("移动宽带服务(wwansvc)未运行。"))
+        if (output.Contains("移动宽带服务(wwansvc)未运行。"))
             return false;
-        else if (output.ToString().Contains("没有任何移动宽带接口") || output.ToString().Contains("There is no Mobile Broadband interface"))
+        else if (output.Contains("没有任何移动宽带接口") || output.Contains("There is no Mobile Broadband interface"))
             return false;
         return true;
     }

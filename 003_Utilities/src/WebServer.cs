@@ -431,12 +431,7 @@ namespace Utilities
                 Dictionary<string, string> dics2 = new Dictionary<string, string>();
                 dics2.Add("file", file);
 
-                string sResult = HttpPost(AppConfig.GetInstance().GetUploadFileUrl(), dics, dics2);
-
-                UTF8Encoding utf8 = new UTF8Encoding();
-                byte[] temp = utf8.GetBytes(sResult);
-                sName = utf8.GetString(temp);
-
+                sName = HttpPost(AppConfig.GetInstance().GetUploadFileUrl(), dics, dics2);
             }
             catch(Exception e)
             {
