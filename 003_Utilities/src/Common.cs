@@ -25,7 +25,7 @@ public static class Common
         };
         p.Start();
         WinApi.EnableWow64FSRedirection(true);
-        string output = p.StandardOutput.ReadToEnd().TrimEnd([]);
+        string output = p.StandardOutput.ReadToEnd().TrimEnd();
         if (output.Contains("移动宽带服务(wwansvc)未运行。"))
             return false;
         else if (output.Contains("没有任何移动宽带接口") || output.Contains("There is no Mobile Broadband interface"))
